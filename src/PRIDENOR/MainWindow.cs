@@ -3,12 +3,18 @@ using Shadowsocks.Controller;
 using Shadowsocks.Util;
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 
 
 namespace PRIDENOR
@@ -18,6 +24,393 @@ namespace PRIDENOR
 
     public partial class MainWindow : Window
     {
+        public const int SESSION_CHECK_INTERVAL = 10000;
+
+        private string serverUrl;
+        private string port;
+        private string password;
+        private string loginPackage;
+        private string loginEmail;
+        private bool _usingHysteria2;
+        private bool _usingTls;
+        private DateTime _lastHysteria2StopUtc = DateTime.MinValue;
+        private Hysteria2PacServer _hysteria2PacServer;
+        private CancellationTokenSource _accelerationCts;
+        private volatile bool isTestingLatency;
+        private bool isProcessingAcceleration;
+        private string encryptedUserId;
+        private readonly string deviceSessionId = Guid.NewGuid().ToString();
+        private bool isSessionValid;
+        private bool hasShownSessionInvalidWarning;
+        private int _consecutiveSessionFetchFailures;
+        private readonly SessionManager sessionManager = new SessionManager(ConfigurationManager.AppSettings["accountUrl"]);
+        private ShadowsocksController _controlle_game;
+        private ShadowsocksController _controller_http;
+
+        public event Action<int> DownloadProgressChanged;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            int.TryParse(ConfigurationManager.AppSettings["accelerationMode"], out int mode);
+            加速模式选择框.SelectedIndex = mode >= 0 && mode < 加速模式选择框.Items.Count ? mode : 0;
+            DownloadProgressChanged += percent => 更新进度标签.Text = $"正在下载更新: {percent}%";
+        }
+
+        /// <summary>账号服务的应答格式：套餐|服务器|端口|密码。</summary>
+        public void SetLoginResult(string result, string email)
+        {
+            string[] parts = (result ?? "").Trim().Split('|');
+            loginPackage = parts[0];
+            serverUrl = parts.Length > 1 ? parts[1] : "";
+            port = parts.Length > 2 ? parts[2] : "";
+            password = parts.Length > 3 ? parts[3] : "";
+            loginEmail = email;
+            using (SHA256 sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(email.ToLowerInvariant()));
+                encryptedUserId = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        public Tuple<string, string> GetLoginResult()
+        {
+            return Tuple.Create(loginPackage, loginEmail);
+        }
+
+        public void UpdatePackageInfo(int package)
+        {
+            套餐信息标签.Text = "当前套餐: " + package;
+        }
+
+        public void UpdateLoginButtonStatus(string badge, Color color)
+        {
+            Login.Badge = badge;
+            Login.BadgeBack = color;
+        }
+
+        private 用户登录 CreateLoginWindow()
+        {
+            用户登录 login = new 用户登录(this);
+            login.LoginSuccessChanged += Login_LoginSuccessChanged;
+            return login;
+        }
+
+        private async void MainWindow_Load(object sender, EventArgs e)
+        {
+            if (string.IsNullOrEmpty(ConfigurationManager.AppSettings["email"])) return;
+            using (用户登录 login = CreateLoginWindow())
+            {
+                await login.自动登录();
+            }
+        }
+
+        private void Login_Click(object sender, EventArgs e)
+        {
+            using (用户登录 login = CreateLoginWindow())
+            {
+                login.ShowDialog(this);
+            }
+        }
+
+        private async void Login_LoginSuccessChanged(object sender, bool success)
+        {
+            if (!success) return;
+            开始加速按钮.Enabled = true;
+            UpdateLoginButtonStatus("", Color.GreenYellow);
+            isSessionValid = true;
+            hasShownSessionInvalidWarning = false;
+            _consecutiveSessionFetchFailures = 0;
+            try { await sessionManager.AddSessionAsync(encryptedUserId, deviceSessionId); } catch { }
+            会话检查定时器.Start();
+            await CheckForUpdateAsync();
+        }
+
+        private static string[] ReadListSetting(string key)
+        {
+            return (ConfigurationManager.AppSettings[key] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(item => item.Trim()).ToArray();
+        }
+
+        private async void 开始加速按钮_Click(object sender, EventArgs e)
+        {
+            if (isProcessingAcceleration) return;
+            isProcessingAcceleration = true;
+            开始加速按钮.Loading = true;
+            开始加速按钮.Enabled = false;
+            开始加速按钮.Text = "正在启动...";
+            _accelerationCts = new CancellationTokenSource();
+            AccelerationContext acceleration = new AccelerationContext { accelToken = _accelerationCts.Token, window = this };
+            AccelerationStartContext start = new AccelerationStartContext
+            {
+                acceleration = acceleration,
+                useHysteria2 = 加速模式选择框.SelectedIndex == 1,
+                useTls = 加速模式选择框.SelectedIndex == 2
+            };
+            ProxyConfigContext proxy = new ProxyConfigContext
+            {
+                start = start,
+                games_ProcessNameArray = ReadListSetting("gameProcessNames"),
+                normalPorts = ReadListSetting("normalPorts"),
+                advancedPorts = ReadListSetting("advancedPorts")
+            };
+            try
+            {
+                await Task.Run(async () =>
+                {
+                    await start.StartAsync();
+                    proxy.Configure();
+                });
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                RollbackProxiesAfterCancel();
+                new AccelerationErrorContext { ex = ex, acceleration = acceleration }.ShowError();
+                isProcessingAcceleration = false;
+                return;
+            }
+            开始加速按钮.Loading = false;
+            开始加速按钮.Text = "开始加速";
+            主页面板.Visible = false;
+            加速页面板.Visible = true;
+            Task.Run(() => sessionManager.UpdateAccelerationStatusWithHashedIdAsync(encryptedUserId, deviceSessionId, true));
+            StartLatencyTest();
+        }
+
+        private async void 返回主页面按钮_Click(object sender, EventArgs e)
+        {
+            await StopAcceleration();
+        }
+
+        private async Task StartGameServerAsync(string name, string serverIP, ushort port, string password, int localPort, int index)
+        {
+            ShadowsocksController controller = new ShadowsocksController(serverIP, port, password, localPort);
+            await Task.Run(new Action(controller.Start));
+            if (index == 1) _controlle_game = controller;
+            else _controller_http = controller;
+        }
+
+        /// <summary>403 表示节点暂时拒绝，等一秒再试，最多三次；其他错误直接抛出。</summary>
+        private static void StartHysteria2WithRetryOn403(Action start, string channel)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    start();
+                    return;
+                }
+                catch (Exception ex) when (attempt < 3 && (ex.Message ?? "").Contains("403"))
+                {
+                    Thread.Sleep(1000);
+                }
+            }
+        }
+
+        /// <summary>撤销未完成的启动：客户端、PAC 服务与系统代理、普通模式通道和两个模式标记。</summary>
+        private void RollbackProxiesAfterCancel()
+        {
+            try { Hysteria2Runner.StopAll(); } catch { }
+            try { TlsRunner.StopAll(); } catch { }
+            _usingHysteria2 = false;
+            _usingTls = false;
+            if (_hysteria2PacServer != null)
+            {
+                try { WinINet.SetIEProxy(false, false, "", ""); SystemProxy.NotifyIE(); } catch { }
+                try { _hysteria2PacServer.Stop(); } catch { }
+                _hysteria2PacServer = null;
+            }
+            foreach (ShadowsocksController controller in new[] { _controlle_game, _controller_http })
+            {
+                try { controller?.DisconnectAllConnections(); controller?.Stop(); } catch { }
+            }
+            _controlle_game = null;
+            _controller_http = null;
+        }
+
+        /// <summary>每秒一次：ping 节点记录延迟（失败记为丢包），并按网卡计数算出上传和下载速度。</summary>
+        private async void StartLatencyTest()
+        {
+            isTestingLatency = true;
+            long lastSent = -1, lastReceived = -1;
+            Stopwatch watch = Stopwatch.StartNew();
+            using (Ping ping = new Ping())
+            {
+                while (isTestingLatency)
+                {
+                    try
+                    {
+                        PingReply reply = await ping.SendPingAsync(serverUrl, 1000);
+                        延迟图表.AddLatency(reply.Status == IPStatus.Success ? reply.RoundtripTime : -1);
+                    }
+                    catch
+                    {
+                        延迟图表.AddLatency(-1);
+                    }
+                    long sent = 0, received = 0;
+                    foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+                    {
+                        if (nic.OperationalStatus != OperationalStatus.Up) continue;
+                        IPv4InterfaceStatistics statistics = nic.GetIPv4Statistics();
+                        sent += statistics.BytesSent;
+                        received += statistics.BytesReceived;
+                    }
+                    double seconds = Math.Max(watch.Elapsed.TotalSeconds, 0.001);
+                    watch.Restart();
+                    if (lastSent >= 0)
+                    {
+                        延迟图表.AddUploadSpeed(Math.Max(0, sent - lastSent) / seconds);
+                        延迟图表.AddDownloadSpeed(Math.Max(0, received - lastReceived) / seconds);
+                    }
+                    lastSent = sent;
+                    lastReceived = received;
+                    await Task.Delay(1000);
+                }
+            }
+        }
+
+        private void StopAccelerationStartAnim()
+        {
+            返回主页面按钮.Loading = true;
+            返回主页面按钮.Enabled = false;
+            isTestingLatency = false;
+        }
+
+        private void StopAccelerationFinishAnim()
+        {
+            返回主页面按钮.Loading = false;
+            返回主页面按钮.Enabled = true;
+            开始加速按钮.Loading = false;
+            开始加速按钮.Enabled = true;
+            开始加速按钮.Text = "开始加速";
+            延迟图表.ClearLatencies();
+            加速页面板.Visible = false;
+            主页面板.Visible = true;
+            isProcessingAcceleration = false;
+        }
+
+        private async void MainWindow_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            SaveCurrentState();
+            if (!isProcessingAcceleration) return;
+            e.Cancel = true;
+            await StopAcceleration();
+            Close();
+        }
+
+        private void SaveCurrentState()
+        {
+            try
+            {
+                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                string mode = 加速模式选择框.SelectedIndex.ToString();
+                if (config.AppSettings.Settings["accelerationMode"] == null)
+                {
+                    config.AppSettings.Settings.Add("accelerationMode", mode);
+                }
+                else
+                {
+                    config.AppSettings.Settings["accelerationMode"].Value = mode;
+                }
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+            }
+            catch (Exception) { }
+        }
+
+        /// <summary>三次连续取不到会话状态也按失效处理；失效时只提示一次，可在此设备重新登录。</summary>
+        private async void 会话检查定时器_Tick(object sender, EventArgs e)
+        {
+            bool valid;
+            try
+            {
+                valid = await sessionManager.CheckSessionAsync(encryptedUserId, deviceSessionId);
+                _consecutiveSessionFetchFailures = 0;
+            }
+            catch
+            {
+                valid = ++_consecutiveSessionFetchFailures < 3;
+            }
+            if (valid) return;
+            isSessionValid = false;
+            Login.BadgeBack = Color.Red;
+            if (hasShownSessionInvalidWarning) return;
+            hasShownSessionInvalidWarning = true;
+            ReloginPrompt prompt = new ReloginPrompt { ti = this };
+            prompt.config = new Modal.Config(this, "账号已在其他设备登录", "您的账号已在其他设备登录，是否在此设备重新登录？", TType.Warn)
+            {
+                OkText = "重新登录",
+                CancelText = "取消",
+                OnOk = config =>
+                {
+                    Task.Run(async () =>
+                    {
+                        bool added = false;
+                        try { added = await sessionManager.AddSessionAsync(encryptedUserId, deviceSessionId); } catch { }
+                        BeginInvoke(new Action(new ReloginCallback { tr = prompt, addResult = added }.ShowResult));
+                    });
+                    return false;
+                }
+            };
+            AntdUI.Modal.open(prompt.config);
+        }
+
+        /// <summary>update.php 应答“版本|下载地址”；版本比当前程序新时提示下载。</summary>
+        private async Task CheckForUpdateAsync()
+        {
+            string reply;
+            try
+            {
+                using (WebClient web = new WebClient())
+                {
+                    reply = await web.DownloadStringTaskAsync(ConfigurationManager.AppSettings["accountUrl"] + "/update.php");
+                }
+            }
+            catch
+            {
+                return;
+            }
+            string[] parts = reply.Trim().Split('|');
+            if (parts.Length < 2 || !Version.TryParse(parts[0], out Version latest) || latest <= GetType().Assembly.GetName().Version) return;
+            UpdateDownloadContext update = new UpdateDownloadContext { window = this, downloadUrl = parts[1] };
+            AntdUI.Modal.open(new Modal.Config(this, "发现新版本", $"发现新版本 {latest}，是否立即下载更新？", TType.Info)
+            {
+                OkText = "立即更新",
+                CancelText = "稍后",
+                OnOk = config =>
+                {
+                    string currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                    DownloadCompletedContext completed = new DownloadCompletedContext
+                    {
+                        downloadPath = Path.Combine(currentDirectory, "update.zip"),
+                        currentDirectory = currentDirectory,
+                        update = update
+                    };
+                    WebClient web = new WebClient();
+                    web.DownloadProgressChanged += update.OnDownloadProgressChanged;
+                    web.DownloadFileCompleted += completed.OnDownloadCompleted;
+                    web.DownloadFileAsync(new Uri(update.downloadUrl), completed.downloadPath);
+                    return true;
+                }
+            });
+        }
+
+        private sealed class ReloginPrompt
+        {
+            public Modal.Config config;
+            public MainWindow ti;
+        }
+
+        private sealed partial class ReloginCallback
+        {
+            public ReloginPrompt tr;
+            public bool addResult;
+        }
+
 
         private sealed partial class ReloginCallback
         {

@@ -47,4 +47,6 @@ namespace System.Runtime.CompilerServices
             Flag = flag;
         }
     }
+
+    internal sealed class EmbeddedAttribute : Attribute { }
 }
