@@ -254,7 +254,6 @@ namespace PRIDENOR
                     long sent = 0, received = 0;
                     foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
                     {
-                        if (nic.OperationalStatus != OperationalStatus.Up) continue;
                         IPv4InterfaceStatistics statistics = nic.GetIPv4Statistics();
                         sent += statistics.BytesSent;
                         received += statistics.BytesReceived;

@@ -340,7 +340,7 @@ namespace PRIDENOR
             string email = 账号邮箱输入框.Text;
             String password = 密码输入框.Text;
             
-            string url = $"https://account.example/check.php?email={Uri.EscapeDataString(email)}&password2={Uri.EscapeDataString(password)}";
+            string url = $"{System.Configuration.ConfigurationManager.AppSettings["accountUrl"]}/check.php?email={Uri.EscapeDataString(email)}&password2={Uri.EscapeDataString(password)}";
             int retryCount = 5;
             int delay = 1000;
 
@@ -520,7 +520,7 @@ namespace PRIDENOR
 
         private async Task<bool> 执行登录操作(string email, string password)
         {
-            string url = $"https://account.example/check.php?email={Uri.EscapeDataString(email)}&password2={Uri.EscapeDataString(password)}";
+            string url = $"{System.Configuration.ConfigurationManager.AppSettings["accountUrl"]}/check.php?email={Uri.EscapeDataString(email)}&password2={Uri.EscapeDataString(password)}";
             int retryCount = 5;
             int delay = 1000;
 

@@ -193,7 +193,7 @@ namespace AntdUI
                 dialog.ShowInTaskbar = false;
                 dialog.StartPosition = config.Form != null ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
                 dialog.ClientSize = new Size(380, 150);
-                var text = new Label { Text = (config.Icon == TType.None ? "" : config.Icon + ": ") + config.Content, Location = new Point(16, 16), Size = new Size(348, 80) };
+                var text = new Label { Text = config.Content?.ToString(), Location = new Point(16, 16), Size = new Size(348, 80) };
                 var ok = new System.Windows.Forms.Button { Text = config.OkText, Name = "ok", Location = new Point(270, 108), Size = new Size(94, 30) };
                 ok.Click += (s, e) =>
                 {
