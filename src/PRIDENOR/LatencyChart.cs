@@ -604,10 +604,10 @@ namespace PRIDENOR
 
                 // Calculate data range for latency region
                 double maxLocal = latencies.Count > 0 ? latencies.Max(l => l.Latency) + 10 : 0;
-                double maxGame = gameLatencies.Count > 0 ? gameLatencies.Max(l => l.Latency) + 10 : 0;
+                double maxGame = ShowGameLatency && gameLatencies.Count > 0 ? gameLatencies.Max(l => l.Latency) + 10 : 0;
                 double maxLatency = Math.Max(maxLocal, maxGame);
                 var lLocal = latencies.Where(l => l.Latency >= 0).Select(l => l.Latency);
-                var lGame = gameLatencies.Where(l => l.Latency >= 0).Select(l => l.Latency);
+                var lGame = ShowGameLatency ? gameLatencies.Where(l => l.Latency >= 0).Select(l => l.Latency) : Enumerable.Empty<double>();
                 var lAll = lLocal.Concat(lGame).ToList();
                 double minLatency = lAll.Count > 0 ? Math.Max(0, lAll.Min() - 10) : 0;
 
@@ -642,7 +642,7 @@ namespace PRIDENOR
                 }
 
                 // Detect game latency points (light green)
-                for (int i = 0; i < gameLatencies.Count; i++)
+                for (int i = 0; ShowGameLatency && i < gameLatencies.Count; i++)
                 {
                     float x = i * xStep + YAxisLabelWidth + TextPadding;
                     float y = gameLatencies[i].Latency < 0 ? latTop + LossDotOffsetGame + LossDotSize / 2f : latTop + latHeight - (float)((gameLatencies[i].Latency - minLatency) * latYScale);
