@@ -177,7 +177,10 @@ namespace PRIDENOR
             开始加速按钮.Text = "开始加速";
             主页面板.Visible = false;
             加速页面板.Visible = true;
-            Task.Run(() => sessionManager.UpdateAccelerationStatusWithHashedIdAsync(encryptedUserId, deviceSessionId, true));
+            Task.Run(async () =>
+            {
+                try { await sessionManager.UpdateAccelerationStatusWithHashedIdAsync(encryptedUserId, deviceSessionId, true); } catch { }
+            });
             StartLatencyTest();
         }
 

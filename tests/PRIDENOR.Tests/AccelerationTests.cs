@@ -22,23 +22,6 @@ namespace PRIDENOR.Tests
             return log;
         }
 
-        private static void Accelerate(string email, string password, Func<MainWindow, AccountServer, Task> body)
-        {
-            using (var account = new AccountServer())
-            {
-                Ui.ResetAccounts(account.Url);
-                Ui.Run(async () =>
-                {
-                    using (var window = new MainWindow())
-                    {
-                        window.Show();
-                        await Ui.LogIn(window, email, password);
-                        await body(window, account);
-                    }
-                });
-            }
-        }
-
         private static async Task Start(MainWindow window, int mode)
         {
             Ui.Find<Select>(window, "加速模式选择框").SelectedIndex = mode;
@@ -66,7 +49,7 @@ namespace PRIDENOR.Tests
         public void J6_J10_PlainModeRelaysThroughNodeAndStopTearsDown()
         {
             string driver = UseDriverLog();
-            Accelerate("demo@example.com", "demo1234", async (window, account) =>
+            Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
                 await Start(window, 0);
                 Assert.Equal("0.0.0|", Relay(61996, account).Substring(0, 6));
@@ -95,7 +78,7 @@ namespace PRIDENOR.Tests
             UseDriverLog();
             string cleanStop = Path.Combine(Path.GetTempPath(), "pridenor_hy2_clean_stop.txt");
             File.WriteAllText(cleanStop, "old");
-            Accelerate("demo@example.com", "demo1234", async (window, account) =>
+            Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
                 await Start(window, 1);
                 Assert.False(File.Exists(cleanStop));
@@ -115,7 +98,7 @@ namespace PRIDENOR.Tests
         public void J8_TcpModeRelaysThroughTlsNode()
         {
             UseDriverLog();
-            Accelerate("demo@example.com", "demo1234", async (window, account) =>
+            Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
                 await Start(window, 2);
                 Assert.Equal("0.0.0|", Relay(61996, account).Substring(0, 6));
@@ -132,7 +115,7 @@ namespace PRIDENOR.Tests
             UseDriverLog("srn_enable");
             try
             {
-                Accelerate("demo@example.com", "demo1234", async (window, account) =>
+                Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
                 {
                     Ui.Find<Select>(window, "加速模式选择框").SelectedIndex = 1;
                     window.开始加速按钮.PerformClick();
@@ -153,12 +136,12 @@ namespace PRIDENOR.Tests
         public void StartErrorsShowKnownMessagesAndHideOthers()
         {
             UseDriverLog();
-            Accelerate("badport@example.com", "port1234", async (window, account) =>
+            Ui.LoggedIn("badport@example.com", "port1234", async (window, account) =>
             {
                 window.开始加速按钮.PerformClick();
                 Assert.Equal("加速失败: 服务器端口格式错误", await Ui.AnswerModal());
             });
-            Accelerate("badhost@example.com", "host1234", async (window, account) =>
+            Ui.LoggedIn("badhost@example.com", "host1234", async (window, account) =>
             {
                 window.开始加速按钮.PerformClick();
                 Assert.Equal("加速过程中出现错误，请稍后再试。", await Ui.AnswerModal());

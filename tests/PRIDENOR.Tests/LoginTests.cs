@@ -12,24 +12,15 @@ namespace PRIDENOR.Tests
         [Fact]
         public void J3_LoginSavesEncryptedAccountAndEnablesStart()
         {
-            using (var account = new AccountServer())
+            Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
-                Ui.ResetAccounts(account.Url);
-                Ui.Run(async () =>
-                {
-                    using (var window = new MainWindow())
-                    {
-                        window.Show();
-                        await Ui.LogIn(window, "demo@example.com", "demo1234");
-                        Assert.Equal(Color.GreenYellow, window.Login.BadgeBack);
-                        Assert.Equal("当前套餐: 2", Ui.Find<System.Windows.Forms.Label>(window, "套餐信息标签").Text);
-                        string saved = ConfigurationManager.AppSettings["email"];
-                        Assert.False(string.IsNullOrEmpty(saved));
-                        Assert.DoesNotContain("demo", saved);
-                        await Ui.Until(() => account.Log.Contains("session.php?action=add"));
-                    }
-                });
-            }
+                Assert.Equal(Color.GreenYellow, window.Login.BadgeBack);
+                Assert.Equal("当前套餐: 2", Ui.Find<System.Windows.Forms.Label>(window, "套餐信息标签").Text);
+                string saved = ConfigurationManager.AppSettings["email"];
+                Assert.False(string.IsNullOrEmpty(saved));
+                Assert.DoesNotContain("demo", saved);
+                await Ui.Until(() => account.Log.Contains("session.php?action=add"));
+            });
         }
 
         [Fact]

@@ -149,6 +149,24 @@ namespace PRIDENOR.Tests
             ReloadSettings();
         }
 
+        /// <summary>Runs the body with a shown main window, logged in against a fresh account service.</summary>
+        public static void LoggedIn(string email, string password, Func<MainWindow, AccountServer, Task> body, params string[] accountArguments)
+        {
+            using (var account = new AccountServer(accountArguments))
+            {
+                ResetAccounts(account.Url);
+                Run(async () =>
+                {
+                    using (var window = new MainWindow())
+                    {
+                        window.Show();
+                        await LogIn(window, email, password);
+                        await body(window, account);
+                    }
+                });
+            }
+        }
+
         /// <summary>Waits for the open modal dialog, presses one of its buttons and returns its text.</summary>
         public static async Task<string> AnswerModal(string button = "ok")
         {

@@ -16,47 +16,29 @@ namespace PRIDENOR.Tests
             Environment.SetEnvironmentVariable("UPDATER_LOG", updaterLog);
             File.Copy(Path.Combine(Ui.Repo, "stubs", "PRIDENOR_Updater.exe"), Path.Combine(folder, "PRIDENOR_Updater.exe"), true);
             File.Delete(Path.Combine(folder, "update.zip"));
-            using (var account = new AccountServer("--version", "9.9.9"))
+            Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
-                Ui.ResetAccounts(account.Url);
-                Ui.Run(async () =>
-                {
-                    using (var window = new MainWindow())
-                    {
-                        window.Show();
-                        await Ui.LogIn(window, "demo@example.com", "demo1234");
-                        Assert.Equal("发现新版本 9.9.9，是否立即下载更新？", await Ui.AnswerModal());
-                        Assert.Equal("更新文件已下载完成，程序将自动重启以完成更新。", await Ui.AnswerModal(null));
-                        Assert.Equal("正在下载更新: 100%", Ui.Find<System.Windows.Forms.Label>(window, "更新进度标签").Text);
-                        Assert.Equal(512 * 1024, new FileInfo(Path.Combine(folder, "update.zip")).Length);
-                        await Ui.Until(() => File.ReadAllText(updaterLog).Contains("started " + Process.GetCurrentProcess().Id));
-                    }
-                });
-            }
+                Assert.Equal("发现新版本 9.9.9，是否立即下载更新？", await Ui.AnswerModal());
+                Assert.Equal("更新文件已下载完成，程序将自动重启以完成更新。", await Ui.AnswerModal(null));
+                Assert.Equal("正在下载更新: 100%", Ui.Find<System.Windows.Forms.Label>(window, "更新进度标签").Text);
+                Assert.Equal(512 * 1024, new FileInfo(Path.Combine(folder, "update.zip")).Length);
+                await Ui.Until(() => File.ReadAllText(updaterLog).Contains("started " + Process.GetCurrentProcess().Id));
+            }, "--version", "9.9.9");
         }
 
         [Fact]
         public void J12_TakenOverSessionPromptsAndReloginSucceeds()
         {
-            using (var account = new AccountServer())
+            Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
-                Ui.ResetAccounts(account.Url);
-                Ui.Run(async () =>
-                {
-                    using (var window = new MainWindow())
-                    {
-                        window.Show();
-                        await Ui.LogIn(window, "demo@example.com", "demo1234");
-                        string session = $"{account.Url}/session.php?id={Ui.Get<string>(window, "encryptedUserId")}&device=";
-                        Assert.Equal("OK", Ui.Run("curl", $"-s \"{session}other-device&action=add\""));
-                        await Ui.Until(() => window.Login.BadgeBack == Color.Red);
-                        Assert.Equal("您的账号已在其他设备登录，是否在此设备重新登录？", await Ui.AnswerModal());
-                        Assert.Equal("已成功在此设备登录，其他设备的登录已被终止。", await Ui.AnswerModal());
-                        Assert.Equal(Color.GreenYellow, window.Login.BadgeBack);
-                        Assert.Equal("invalid", Ui.Run("curl", $"-s \"{session}other-device&action=check\""));
-                    }
-                });
-            }
+                string session = $"{account.Url}/session.php?id={Ui.Get<string>(window, "encryptedUserId")}&device=";
+                Assert.Equal("OK", Ui.Run("curl", $"-s \"{session}other-device&action=add\""));
+                await Ui.Until(() => window.Login.BadgeBack == Color.Red);
+                Assert.Equal("您的账号已在其他设备登录，是否在此设备重新登录？", await Ui.AnswerModal());
+                Assert.Equal("已成功在此设备登录，其他设备的登录已被终止。", await Ui.AnswerModal());
+                Assert.Equal(Color.GreenYellow, window.Login.BadgeBack);
+                Assert.Equal("invalid", Ui.Run("curl", $"-s \"{session}other-device&action=check\""));
+            });
         }
     }
 }
