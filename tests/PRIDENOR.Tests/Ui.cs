@@ -64,16 +64,8 @@ namespace PRIDENOR.Tests
                 try { await body(); done.SetResult(true); }
                 catch (Exception ex) { done.SetException(ex); }
             }, null);
-            bool finished = done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)) && done.Task.Status == TaskStatus.RanToCompletion;
-            if (!finished) Context.Post(_ => CloseDialogs(), null);
-            if (!done.Task.IsCompleted) throw new TimeoutException("UI test timed out");
+            if (!done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("UI test timed out");
             done.Task.GetAwaiter().GetResult();
-        }
-
-        /// <summary>Closes the dialogs a failed test left open, so the next test finds the UI thread free.</summary>
-        private static void CloseDialogs()
-        {
-            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal || f is 用户登录).ToList()) form.Close();
         }
 
         /// <summary>Waits, letting the UI thread's messages run, until the condition holds.</summary>
