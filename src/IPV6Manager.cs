@@ -11,7 +11,7 @@ public class IPV6Manager
     public static void EnableIPV6()
     {
         // The setting is written before the registry change, and the change only runs if reading
-        // it back returns "true"; a failed save is swallowed silently, so nothing else happens.
+        // it back returns "true"; a failed save shows its message, and nothing else happens.
         SetConfigValue("IPV6", "true");
         if(GetConfigValue("IPV6") == "true") {
             // Deleting DisabledComponents makes IsIPV6Enabled fall through to its default and
@@ -108,7 +108,10 @@ public class IPV6Manager
             // The refresh makes the next read see the saved value instead of a cached copy.
             ConfigurationManager.RefreshSection("appSettings");
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            MessageBox.Show("保存IPV6设置失败: " + ex.Message);
+        }
     }
     // 运行指令
     private static void RunCommand(string command)

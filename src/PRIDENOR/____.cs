@@ -110,6 +110,9 @@ namespace PRIDENOR
                         if (!emailPasswordPairs.ContainsKey(decryptedEmail))
                         {
                             emailPasswordPairs.Add(decryptedEmail, decryptedPassword);
+                        }
+                        if (!账号邮箱输入框.Items.Contains(decryptedEmail))
+                        {
                             账号邮箱输入框.Items.Add(decryptedEmail);
                         }
                     }
@@ -164,6 +167,9 @@ namespace PRIDENOR
 
                     if (!added)
                     {
+                        string oldestEmail = Decrypt(config.AppSettings.Settings["saved_email_1"].Value);
+                        emailPasswordPairs.Remove(oldestEmail);
+                        账号邮箱输入框.Items.Remove(oldestEmail);
                         for (int i = 1; i < 10; i++)
                         {
                             string nextEmailKey = $"saved_email_{i + 1}";
@@ -193,6 +199,7 @@ namespace PRIDENOR
                         string savedEmail = config.AppSettings.Settings[emailKey]?.Value;
                         if (!string.IsNullOrEmpty(savedEmail) && Decrypt(savedEmail) == email)
                         {
+                            config.AppSettings.Settings[emailKey].Value = Encrypt(email);
                             config.AppSettings.Settings[passwordKey].Value = Encrypt(password);
                             config.Save(ConfigurationSaveMode.Modified);
                             System.Configuration.ConfigurationManager.RefreshSection("appSettings");
@@ -411,21 +418,7 @@ namespace PRIDENOR
         {
             string fixedData = "pridenor1234567890" + plainText;
             byte[] bytesToBeEncrypted = Encoding.UTF8.GetBytes(fixedData);
-
-            using (Aes aes = Aes.Create())
-            {
-                aes.Key = Encoding.UTF8.GetBytes(encryptionKey);
-                aes.IV = new byte[16];
-                using (MemoryStream ms = new MemoryStream())
-                {
-                    using (CryptoStream cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write))
-                    {
-                        cs.Write(bytesToBeEncrypted, 0, bytesToBeEncrypted.Length);
-                        cs.Close();
-                    }
-                    return Convert.ToBase64String(ms.ToArray());
-                }
-            }
+            return Convert.ToBase64String(ProtectedData.Protect(bytesToBeEncrypted, null, DataProtectionScope.CurrentUser));
         }
 
         private string Decrypt(string cipherText)
@@ -433,25 +426,34 @@ namespace PRIDENOR
             try
             {
                 byte[] bytesToBeDecrypted = Convert.FromBase64String(cipherText);
-                using (Aes aes = Aes.Create())
+                string decryptedData;
+                try
                 {
-                    aes.Key = Encoding.UTF8.GetBytes(encryptionKey);
-                    aes.IV = new byte[16];
-                    using (MemoryStream ms = new MemoryStream())
+                    decryptedData = Encoding.UTF8.GetString(ProtectedData.Unprotect(bytesToBeDecrypted, null, DataProtectionScope.CurrentUser));
+                }
+                catch (CryptographicException)
+                {
+                    // 旧版本以固定密钥保存的账号
+                    using (Aes aes = Aes.Create())
                     {
-                        using (CryptoStream cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
+                        aes.Key = Encoding.UTF8.GetBytes(encryptionKey);
+                        aes.IV = new byte[16];
+                        using (MemoryStream ms = new MemoryStream())
                         {
-                            cs.Write(bytesToBeDecrypted, 0, bytesToBeDecrypted.Length);
-                            cs.Close();
+                            using (CryptoStream cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
+                            {
+                                cs.Write(bytesToBeDecrypted, 0, bytesToBeDecrypted.Length);
+                                cs.Close();
+                            }
+                            decryptedData = Encoding.UTF8.GetString(ms.ToArray());
                         }
-                        string decryptedData = Encoding.UTF8.GetString(ms.ToArray());
-                        if (decryptedData.StartsWith("pridenor1234567890"))
-                        {
-                            return decryptedData.Substring("pridenor1234567890".Length);
-                        }
-                        return decryptedData;
                     }
                 }
+                if (decryptedData.StartsWith("pridenor1234567890"))
+                {
+                    return decryptedData.Substring("pridenor1234567890".Length);
+                }
+                return decryptedData;
             }
             catch (Exception ex)
             {

@@ -1,7 +1,10 @@
+using System;
 using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -18,7 +21,8 @@ namespace PRIDENOR.Tests
                 Assert.Equal("当前套餐: 2", Ui.Find<System.Windows.Forms.Label>(window, "套餐信息标签").Text);
                 string saved = ConfigurationManager.AppSettings["email"];
                 Assert.False(string.IsNullOrEmpty(saved));
-                Assert.DoesNotContain("demo", saved);
+                byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(saved), null, DataProtectionScope.CurrentUser);
+                Assert.EndsWith("demo@example.com", Encoding.UTF8.GetString(data));
                 await Ui.Until(() => account.Log.Contains("session.php?action=add"));
             });
         }
@@ -39,11 +43,11 @@ namespace PRIDENOR.Tests
                         for (int i = 0; i < 12; i++) await Ui.LogIn(window, $"user{i}@example.com", $"pass{i}");
                         using (var login = new 用户登录(window))
                         {
-                            // The last account is prefilled; the history keeps the newest ten.
+                            // The last account is prefilled; the history keeps the newest ten, the last one too.
                             Assert.Equal("user11@example.com", login.账号邮箱输入框.Text);
                             Assert.Equal("pass11", login.密码输入框.Text);
                             var history = login.账号邮箱输入框.Items.Cast<string>().ToList();
-                            Assert.Equal(Enumerable.Range(2, 9).Select(i => $"user{i}@example.com"), history);
+                            Assert.Equal(Enumerable.Range(2, 10).Select(i => $"user{i}@example.com"), history);
                             login.账号邮箱输入框.SelectedIndex = 0;
                             Assert.Equal("pass2", login.密码输入框.Text);
                         }

@@ -46,12 +46,15 @@ namespace PRIDENOR.Tests
             listener.Start();
             using (var tcp = new TcpClient())
             using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var anyUdp = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
             {
                 tcp.Connect((IPEndPoint)listener.LocalEndpoint);
                 using (var tracker = new TcpConnectionTracker(new[] { self.ProcessName.ToUpperInvariant() + ".EXE" }))
                 {
                     Assert.Equal(((uint)self.Id, self.ProcessName, true), tracker.GetProcessFromConnection((IPEndPoint)tcp.Client.LocalEndPoint));
                     Assert.Equal((uint)self.Id, tracker.GetProcessFromConnection((IPEndPoint)udp.Client.LocalEndPoint, true).processId);
+                    int anyPort = ((IPEndPoint)anyUdp.Client.LocalEndPoint).Port;
+                    Assert.Equal((uint)self.Id, tracker.GetProcessFromConnection(new IPEndPoint(IPAddress.Loopback, anyPort), true).processId);
                     Assert.Equal((0u, "unknown", false), tracker.GetProcessFromConnection(new IPEndPoint(IPAddress.Loopback, 1)));
                 }
                 using (var tracker = new TcpConnectionTracker(new[] { self.ProcessName }))

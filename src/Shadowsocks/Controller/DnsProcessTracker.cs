@@ -195,10 +195,18 @@ namespace Shadowsocks.Controller
                 // Each wait is capped at 50 ms, so the loop rechecks the cache, the deadline and
                 // _running at least that often. That matters because every waiter shares one
                 // event, and another thread's Reset can clear a signal before this thread sees it.
-                _cacheUpdated.Wait(Math.Min(remaining, 50));
                 // Resetting after the wait means the next Wait blocks until a newer record is
-                // written, instead of returning at once on an old signal.
-                _cacheUpdated.Reset();
+                // written, instead of returning at once on an old signal. Dispose may release the
+                // event meanwhile; the waiter then leaves as after a stop.
+                try
+                {
+                    _cacheUpdated.Wait(Math.Min(remaining, 50));
+                    _cacheUpdated.Reset();
+                }
+                catch (ObjectDisposedException)
+                {
+                    break;
+                }
 
                 // 重新查缓存
                 if (_queryCache.TryGetValue(domainName, out record))
@@ -515,20 +523,20 @@ namespace Shadowsocks.Controller
             // The cutoff is 60 s back, so an entry stamped 61 s ago is removed and one stamped 59
             // s ago stays.
             DateTime cutoff = DateTime.Now.AddSeconds(-CACHE_TTL_SECONDS);
-            var keysToRemove = new List<string>();
+            var keysToRemove = new List<KeyValuePair<string, DnsQueryRecord>>();
 
             foreach (var kvp in _queryCache)
             {
                 if (kvp.Value.Timestamp < cutoff)
                 {
-                    keysToRemove.Add(kvp.Key);
+                    keysToRemove.Add(kvp);
                 }
             }
 
-            foreach (string key in keysToRemove)
+            // Only the scanned record is removed; a newer one written for the same domain meanwhile stays.
+            foreach (var kvp in keysToRemove)
             {
-                DnsQueryRecord removed;
-                _queryCache.TryRemove(key, out removed);
+                ((ICollection<KeyValuePair<string, DnsQueryRecord>>)_queryCache).Remove(kvp);
             }
 
             // 清理过期的进程名缓存
@@ -689,6 +697,7 @@ namespace Shadowsocks.Controller
                 }
                 catch (Exception ex)
                 {
+                    _capturedDomains.Remove(domain);
                     DnsHelper.LogDns($"DnsProcessTracker: 写入域名配置文件失败: {ex.Message}");
                 }
             }

@@ -225,10 +225,10 @@ namespace Shadowsocks.Controller
                 {
                     var row = Marshal.PtrToStructure<MIB_UDPROW_OWNER_PID>(rowPtr);
                     
-                    // 匹配源IP和端口
+                    // 匹配源IP和端口；绑定在任意地址（0.0.0.0）上的套接字对所有本地地址都匹配
                     // 注意：localPort是网络字节序（大端），需要转换为主机字节序（小端）
                     ushort localPort = (ushort)((row.localPort >> 8) | (row.localPort << 8));
-                    if (row.localAddr == srcIpUint && localPort == srcPort)
+                    if ((row.localAddr == srcIpUint || row.localAddr == 0) && localPort == srcPort)
                     {
                         var processId = row.owningPid;
 
