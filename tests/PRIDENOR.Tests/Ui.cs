@@ -52,6 +52,12 @@ namespace PRIDENOR.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
+            // Mono cannot always abort a thread waiting in the X11 loop, so unloading the test domain ends the loop first.
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                context.Send(_ => Application.ExitThread(), null);
+                thread.Join(TimeSpan.FromSeconds(10));
+            };
             return context;
         }
 
