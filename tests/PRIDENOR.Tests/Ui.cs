@@ -47,6 +47,8 @@ namespace PRIDENOR.Tests
                 context = new WindowsFormsSynchronizationContext();
                 SynchronizationContext.SetSynchronizationContext(context);
                 ready.Set();
+                // Mono's X11 loop can miss a wake-up posted from another thread; a ticking timer bounds its wait.
+                var wake = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
                 Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
