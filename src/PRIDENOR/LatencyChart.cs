@@ -391,9 +391,9 @@ namespace PRIDENOR
                     // read alike for ranges under a few ms.
                     string label = value.ToString("F0") + " ms";
                     SizeF textSize = g.MeasureString(label, font);
-                    float range2 = (float)(maxLatency - minLatency);
-                    float y = range2 != 0
-                        ? regionTop + regionHeight - (float)((value - minLatency) * (regionHeight / range2))
+                    float range = (float)(maxLatency - minLatency);
+                    float y = range != 0
+                        ? regionTop + regionHeight - (float)((value - minLatency) * (regionHeight / range))
                         : regionTop + regionHeight / 2;
 
                     if (!float.IsNaN(y) && !float.IsInfinity(y))
@@ -433,9 +433,9 @@ namespace PRIDENOR
                 {
                     string label = FormatBytes(value);
                     SizeF textSize = g.MeasureString(label, font);
-                    float range2 = (float)(maxSpeed - minSpeed);
-                    float y = range2 != 0
-                        ? regionTop + regionHeight - (float)((value - minSpeed) * (regionHeight / range2))
+                    float range = (float)(maxSpeed - minSpeed);
+                    float y = range != 0
+                        ? regionTop + regionHeight - (float)((value - minSpeed) * (regionHeight / range))
                         : regionTop + regionHeight / 2;
 
                     if (!float.IsNaN(y) && !float.IsInfinity(y))
