@@ -44,7 +44,7 @@ namespace PRIDENOR
         private bool hasShownSessionInvalidWarning;
         private int _consecutiveSessionFetchFailures;
         private readonly SessionManager sessionManager = new SessionManager(ConfigurationManager.AppSettings["accountUrl"]);
-        private ShadowsocksController _controlle_game;
+        private ShadowsocksController _controller_game;
         private ShadowsocksController _controller_http;
 
         public event Action<int> DownloadProgressChanged;
@@ -193,7 +193,7 @@ namespace PRIDENOR
         {
             ShadowsocksController controller = new ShadowsocksController(serverIP, port, password, localPort);
             await Task.Run(new Action(controller.Start));
-            if (index == 1) _controlle_game = controller;
+            if (index == 1) _controller_game = controller;
             else _controller_http = controller;
         }
 
@@ -227,11 +227,11 @@ namespace PRIDENOR
                 try { _hysteria2PacServer.Stop(); } catch { }
                 _hysteria2PacServer = null;
             }
-            foreach (ShadowsocksController controller in new[] { _controlle_game, _controller_http })
+            foreach (ShadowsocksController controller in new[] { _controller_game, _controller_http })
             {
                 try { controller?.DisconnectAllConnections(); controller?.Stop(); } catch { }
             }
-            _controlle_game = null;
+            _controller_game = null;
             _controller_http = null;
         }
 
@@ -342,7 +342,7 @@ namespace PRIDENOR
             Login.BadgeBack = Color.Red;
             if (hasShownSessionInvalidWarning) return;
             hasShownSessionInvalidWarning = true;
-            ReloginPrompt prompt = new ReloginPrompt { ti = this };
+            ReloginPrompt prompt = new ReloginPrompt { window = this };
             prompt.config = new Modal.Config(this, "账号已在其他设备登录", "您的账号已在其他设备登录，是否在此设备重新登录？", TType.Warn)
             {
                 OkText = "重新登录",
@@ -353,7 +353,7 @@ namespace PRIDENOR
                     {
                         bool added = false;
                         try { added = await sessionManager.AddSessionAsync(encryptedUserId, deviceSessionId); } catch { }
-                        BeginInvoke(new Action(new ReloginCallback { tr = prompt, addResult = added }.ShowResult));
+                        BeginInvoke(new Action(new ReloginCallback { prompt = prompt, addResult = added }.ShowResult));
                     });
                     return false;
                 }
@@ -404,12 +404,12 @@ namespace PRIDENOR
         private sealed class ReloginPrompt
         {
             public Modal.Config config;
-            public MainWindow ti;
+            public MainWindow window;
         }
 
         private sealed partial class ReloginCallback
         {
-            public ReloginPrompt tr;
+            public ReloginPrompt prompt;
             public bool addResult;
         }
 
@@ -419,22 +419,22 @@ namespace PRIDENOR
             internal void ShowResult()
             {
                 // The pending relogin dialog is closed before the result dialog opens.
-                tr.config.Close();
+                prompt.config.Close();
                 if (addResult)
                 {
                     // Session state is reset after a successful relogin. This clears the warning
                     // flag and the failure counter so later session checks start fresh.
-                    tr.ti.isSessionValid = true;
-                    tr.ti.hasShownSessionInvalidWarning = false;
-                    tr.ti._consecutiveSessionFetchFailures = 0;
-                    tr.ti.Login.BadgeBack = Color.GreenYellow;
-                    AntdUI.Modal.open(new AntdUI.Modal.Config(tr.ti, "登录成功", "已成功在此设备登录，其他设备的登录已被终止。", TType.Success)
+                    prompt.window.isSessionValid = true;
+                    prompt.window.hasShownSessionInvalidWarning = false;
+                    prompt.window._consecutiveSessionFetchFailures = 0;
+                    prompt.window.Login.BadgeBack = Color.GreenYellow;
+                    AntdUI.Modal.open(new AntdUI.Modal.Config(prompt.window, "登录成功", "已成功在此设备登录，其他设备的登录已被终止。", TType.Success)
                     {
                         OkText = "确定", CancelText = null, CloseIcon = false
                     });
                     return;
                 }
-                AntdUI.Modal.open(new AntdUI.Modal.Config(tr.ti, "登录失败", "无法在此设备上重新登录，请稍后再试。", TType.Error)
+                AntdUI.Modal.open(new AntdUI.Modal.Config(prompt.window, "登录失败", "无法在此设备上重新登录，请稍后再试。", TType.Error)
                 {
                     OkText = "确定", CancelText = null, CloseIcon = false
                 });
@@ -559,7 +559,7 @@ namespace PRIDENOR
                 // proxy branch; the UDP and TLS runners are given host names.
                 var serverAddrTask = Dns.GetHostAddressesAsync(window.serverUrl);
                 var normalAddrTask = Dns.GetHostAddressesAsync("normal-" + window.serverUrl);
-                var _ = await Task.WhenAll(serverAddrTask, normalAddrTask).ConfigureAwait(false);
+                await Task.WhenAll(serverAddrTask, normalAddrTask).ConfigureAwait(false);
 
                 var serverAddresses = await serverAddrTask;
                 var normalAddresses = await normalAddrTask;
@@ -853,11 +853,11 @@ namespace PRIDENOR
                         }
                         catch { }
                     }
-                    else if (this._controlle_game != null)
+                    else if (this._controller_game != null)
                     {
-                        this._controlle_game.DisconnectAllConnections();
-                        this._controlle_game.Stop();
-                        this._controlle_game = null;
+                        this._controller_game.DisconnectAllConnections();
+                        this._controller_game.Stop();
+                        this._controller_game = null;
                     }
 
                     if (this._controller_http != null)
