@@ -46,7 +46,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J6_J10_PlainModeRelaysThroughNodeAndStopTearsDown()
+        public void PlainModeRelaysThroughNodeAndStopTearsDown()
         {
             string driver = UseDriverLog();
             Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
@@ -73,7 +73,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J7_UdpModeServesPacAndSetsSystemProxy()
+        public void UdpModeServesPacAndSetsSystemProxy()
         {
             UseDriverLog();
             string cleanStop = Path.Combine(Path.GetTempPath(), "pridenor_hy2_clean_stop.txt");
@@ -95,7 +95,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J8_TcpModeRelaysThroughTlsNode()
+        public void TcpModeRelaysThroughTlsNode()
         {
             UseDriverLog();
             Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
@@ -110,7 +110,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J9_FailedStartShowsMessageAndLeavesNothingRunning()
+        public void FailedStartShowsMessageAndLeavesNothingRunning()
         {
             UseDriverLog("srn_enable");
             try

@@ -36,7 +36,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J13_ChartShowsLatencyLossAndSpeedWithHoverTips()
+        public void ChartShowsLatencyLossAndSpeedWithHoverTips()
         {
             WithChart(chart =>
             {

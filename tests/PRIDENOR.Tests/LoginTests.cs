@@ -13,7 +13,7 @@ namespace PRIDENOR.Tests
     public class LoginTests
     {
         [Fact]
-        public void J3_LoginSavesEncryptedAccountAndEnablesStart()
+        public void LoginSavesEncryptedAccountAndEnablesStart()
         {
             Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
@@ -28,7 +28,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J4_HistoryEmailFillsItsPasswordAndTenAreKept()
+        public void HistoryEmailFillsItsPasswordAndTenAreKept()
         {
             string accounts = Path.GetTempFileName();
             File.WriteAllLines(accounts, Enumerable.Range(0, 12).Select(i => $"user{i}@example.com|pass{i}|1|node.example|8388|node-secret"));
@@ -57,7 +57,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J5_SavedAccountLogsInAtStart()
+        public void SavedAccountLogsInAtStart()
         {
             using (var account = new AccountServer())
             {

@@ -12,7 +12,7 @@ namespace PRIDENOR.Tests
     public class SystemTests
     {
         [Fact]
-        public void J15_Ipv6SwitchesChangeRegistryAndRestartOnlyOnOk()
+        public void Ipv6SwitchesChangeRegistryAndRestartOnlyOnOk()
         {
             string shutdownLog = Path.GetTempFileName();
             Environment.SetEnvironmentVariable("SHUTDOWN_LOG", shutdownLog);
@@ -39,7 +39,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J16_TrackerNamesOwnerOfLocalConnectionsAndGameNameForms()
+        public void TrackerNamesOwnerOfLocalConnectionsAndGameNameForms()
         {
             var self = Process.GetCurrentProcess();
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -9,7 +9,7 @@ namespace PRIDENOR.Tests
     public class UpdateSessionTests
     {
         [Fact]
-        public void J11_NewerVersionIsDownloadedAndHandedToUpdater()
+        public void NewerVersionIsDownloadedAndHandedToUpdater()
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             string updaterLog = Path.GetTempFileName();
@@ -27,7 +27,7 @@ namespace PRIDENOR.Tests
         }
 
         [Fact]
-        public void J12_TakenOverSessionPromptsAndReloginSucceeds()
+        public void TakenOverSessionPromptsAndReloginSucceeds()
         {
             Ui.LoggedIn("demo@example.com", "demo1234", async (window, account) =>
             {
